@@ -91,6 +91,7 @@ public class MLAgentsController : Agent
     public override void Initialize()
     {
         ProcessCLIArgs();
+        if (globalInfo.isFirstEpisode && randomSeed != -1) UnityEngine.Random.InitState(randomSeed); // one seed gives one run
 
         statsRecorder = Academy.Instance.StatsRecorder;
 
@@ -221,7 +222,7 @@ public class MLAgentsController : Agent
             SwitchScene(true);
             return;
         }
-        else if (useMaxEpisode && globalInfo.EpisodeCount > inferenceMaxEpisodes)
+        else if (useMaxEpisode && globalInfo.EpisodeCount >= inferenceMaxEpisodes)
         {
             Application.Quit(); // terminate inference
         }
@@ -393,7 +394,7 @@ public class MLAgentsController : Agent
         
         if (setup.useBody || (setup.useIntervention && interventionNeeded))
         {
-            gesturePlayBack.TakeGestureBodySnapshot(sensor);
+            intervention.TakeGestureSnapshot(sensor);
         }
         else
         {
@@ -533,7 +534,8 @@ public class MLAgentsController : Agent
 
             if (!Enum.IsDefined(typeof(TargetSimObjType), targetObjType.ToString()))
             {
-                break;
+                numAttempts++;
+                continue;
             }
 
             keepPossibleTargets = true;
