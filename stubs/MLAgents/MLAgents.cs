@@ -6,6 +6,8 @@ using UnityEngine;
 using Unity.MLAgents.Actuators;
 using Unity.MLAgents.Sensors;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("tests")]
+
 namespace Unity.MLAgents
 {
     public class Agent : MonoBehaviour

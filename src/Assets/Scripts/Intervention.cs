@@ -66,6 +66,12 @@ public class Intervention : MonoBehaviour
             observedGestureTs.Add(GameObject.Find(j).transform);
         }
 
+        // the intervening body is the one this component sits on
+        Transform[] ownTs = this.GetComponentsInChildren<Transform>();
+        this.observedInterventionTs = trackedJoints.Select(j => ownTs.First(t => t.name == j)).ToList();
+        this.interventionHipT = this.observedInterventionTs[0];
+        this.interventionGameObject = this.gameObject;
+
         this.bodyAnimator = this.GetComponent<Animator>();
         this.handAnimator = GameObject.Find("RiggedHandRight").GetComponent<Animator>();
 
@@ -77,7 +83,7 @@ public class Intervention : MonoBehaviour
 
     public void SpawnInterventionModel(Vector3 position)
     {
-
+        this.activeInterventionGO = Instantiate(this.interventionModel, position, Quaternion.identity);
     }
 
     // apply override controllers for animating humanoid with motion histories
@@ -112,6 +118,7 @@ public class Intervention : MonoBehaviour
                 this.handOverrideController["HumanoidIdle"] = this.handDemoInPlay;
 
                 this.interventionInPlay = true;
+                this.SpawnInterventionModel(this.humanEmulatorGameObject.transform.position);
             }
 
             this.agent.navMetrics.numInterventions++;
@@ -126,6 +133,7 @@ public class Intervention : MonoBehaviour
             this.handAnimator.runtimeAnimatorController = this.handAnimatorController;
 
             this.interventionInPlay = false;
+            Destroy(this.activeInterventionGO);
         }
     }
 
