@@ -55,9 +55,13 @@ public class AgentManager : MonoBehaviour
 {
     public Bounds SceneBounds;
 
-    // inside the room and in no sim object's box
-    internal bool IsFree(Vector3 p) =>
-        SceneBounds.Contains(new Vector3(p.x, SceneBounds.center.y, p.z)) && !FindObjectsOfType<SimObjPhysics>().Any(s => s.Covers(p));
+    // the room as it stands now: whether a point is inside it and in no sim object's box
+    internal Func<Vector3, bool> FreeTest()
+    {
+        Bounds room = SceneBounds;
+        SimObjPhysics[] sops = FindObjectsOfType<SimObjPhysics>();
+        return p => room.Contains(new Vector3(p.x, room.center.y, p.z)) && !sops.Any(s => s.Covers(p));
+    }
 }
 
 public class PhysicsSceneManager : MonoBehaviour
@@ -98,8 +102,9 @@ public class PhysicsSceneManager : MonoBehaviour
             for (; n < typeCount.count && ofType.Length > 0; n++)
             {
                 Vector3 spot = default;
+                Func<Vector3, bool> isFree = room.FreeTest();
                 int attempt = 0;
-                while (attempt < numPlacementAttempts && !room.IsFree(spot = new Vector3(
+                while (attempt < numPlacementAttempts && !isFree(spot = new Vector3(
                     bounds.center.x + ((float)random.NextDouble() - 0.5f) * bounds.size.x, ofType[0].transform.position.y,
                     bounds.center.z + ((float)random.NextDouble() - 0.5f) * bounds.size.z)))
                 {
@@ -123,22 +128,30 @@ namespace UnityStandardAssets.Characters.FirstPerson
         public bool isMapView;
         private const float gridSize = 0.25f;
 
-        private AgentManager Room => FindObjectOfType<AgentManager>();
+        private Bounds room;
+        private Func<Vector3, bool> isFree;
 
-        private Vector3 Center((int x, int z) cell, float size)
+        private void ReadRoom()
         {
-            Bounds b = Room.SceneBounds;
-            return new Vector3(b.center.x - b.size.x / 2 + (cell.x + 0.5f) * size, transform.position.y, b.center.z - b.size.z / 2 + (cell.z + 0.5f) * size);
+            AgentManager agentManager = FindObjectOfType<AgentManager>();
+            room = agentManager.SceneBounds;
+            isFree = agentManager.FreeTest();
         }
+
+        private (int x, int z) Cell(Vector3 p, float size) =>
+            ((int)Math.Floor((p.x - room.center.x + room.size.x / 2) / size), (int)Math.Floor((p.z - room.center.z + room.size.z / 2) / size));
+
+        private Vector3 Center((int x, int z) cell, float size) =>
+            new Vector3(room.center.x - room.size.x / 2 + (cell.x + 0.5f) * size, transform.position.y, room.center.z - room.size.z / 2 + (cell.z + 0.5f) * size);
 
         // the free cells reached from the start's cell in 4-neighbour steps, each with the cell it was reached from
         private Dictionary<(int x, int z), (int x, int z)> Search(Vector3 start, float size, int maxStepCount)
         {
-            Bounds b = Room.SceneBounds;
-            var first = ((int)Math.Floor((start.x - b.center.x + b.size.x / 2) / size), (int)Math.Floor((start.z - b.center.z + b.size.z / 2) / size));
+            ReadRoom();
+            var first = Cell(start, size);
             var from = new Dictionary<(int x, int z), (int x, int z)>();
             var queue = new Queue<(int x, int z)>();
-            if (!Room.IsFree(Center(first, size))) return from;
+            if (!isFree(Center(first, size))) return from;
             from[first] = first;
             queue.Enqueue(first);
             while (queue.Count > 0 && from.Count < maxStepCount)
@@ -146,7 +159,7 @@ namespace UnityStandardAssets.Characters.FirstPerson
                 var c = queue.Dequeue();
                 foreach (var n in new[] { (c.x + 1, c.z), (c.x - 1, c.z), (c.x, c.z + 1), (c.x, c.z - 1) })
                 {
-                    if (!from.ContainsKey(n) && Room.IsFree(Center(n, size)))
+                    if (!from.ContainsKey(n) && isFree(Center(n, size)))
                     {
                         from[n] = c;
                         queue.Enqueue(n);
@@ -168,7 +181,11 @@ namespace UnityStandardAssets.Characters.FirstPerson
             transform.rotation = Quaternion.Euler(0, 90 * random.Next(4), 0);
         }
 
-        public bool CheckIfAgentCanMove(float moveMagnitude) => Room.IsFree(transform.position + transform.forward * moveMagnitude);
+        public bool CheckIfAgentCanMove(float moveMagnitude)
+        {
+            ReadRoom();
+            return isFree(transform.position + transform.forward * moveMagnitude);
+        }
 
         public void ProcessControlCommand(ServerAction action)
         {
@@ -195,10 +212,9 @@ namespace UnityStandardAssets.Characters.FirstPerson
         public NavMeshPath GetSimObjectNavMeshTarget(SimObjPhysics sop, Vector3 initialPosition, Quaternion initialRotation, float allowedError, bool visualize)
         {
             var from = Search(initialPosition, gridSize, int.MaxValue);
-            Bounds b = Room.SceneBounds;
-            var cells = from x in Enumerable.Range(0, (int)(b.size.x / gridSize)) from z in Enumerable.Range(0, (int)(b.size.z / gridSize)) select (x, z);
-            var goal = cells.Where(c => Room.IsFree(Center(c, gridSize)))
-                .OrderBy(c => FlatDistance(Center(c, gridSize), sop.transform.position)).First();
+            var cells = from x in Enumerable.Range(0, (int)(room.size.x / gridSize)) from z in Enumerable.Range(0, (int)(room.size.z / gridSize)) select (x, z);
+            var target = new Vector3(sop.transform.position.x, transform.position.y, sop.transform.position.z);
+            var goal = cells.Where(c => isFree(Center(c, gridSize))).OrderBy(c => Vector3.Distance(Center(c, gridSize), target)).First();
             var path = new NavMeshPath();
             if (!from.ContainsKey(goal)) return path;
             var corners = new List<Vector3> { Center(goal, gridSize) };
@@ -206,8 +222,6 @@ namespace UnityStandardAssets.Characters.FirstPerson
             path.corners = corners.ToArray();
             return path;
         }
-
-        private static float FlatDistance(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0, a.z), new Vector3(b.x, 0, b.z));
 
         public void ToggleMapView() => isMapView = !isMapView;
     }
