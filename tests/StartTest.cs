@@ -8,19 +8,26 @@ using Xunit;
 // the README's start: the example run as its own process, with player arguments and keys piped on standard input
 public class StartTest
 {
-    [Fact]
-    public void RunsWholeEpisodesAndLogsOneJsonLineEach()
+    static readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+    static string Run(string keys, params string[] args)
     {
-        string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "example.dll"), "--train", "--scene-type", "Kitchen",
-            "--maxepisode", "2", "--maxstep", "40", "--logdata", "-logFile", root + "/results/run1/run_logs/Player-0.log" })
-            start.ArgumentList.Add(arg);
+        foreach (string arg in args.Prepend(Path.Combine(AppContext.BaseDirectory, "example.dll"))) start.ArgumentList.Add(arg);
         using Process player = Process.Start(start);
-        player.StandardInput.Write(string.Concat(Enumerable.Repeat("wwaawwddwws", 12)));
+        player.StandardInput.Write(keys);
         player.StandardInput.Close();
         string console = player.StandardOutput.ReadToEnd();
         player.WaitForExit();
+        return console;
+    }
+
+    // job 6, episode end
+    [Fact]
+    public void RunsWholeEpisodesAndLogsOneJsonLineEach()
+    {
+        string console = Run(string.Concat(Enumerable.Repeat("wwaawwddwws", 12)), "--train", "--scene-type", "Kitchen",
+            "--maxepisode", "2", "--maxstep", "40", "--logdata", "-logFile", root + "/results/run1/run_logs/Player-0.log");
 
         Assert.Contains("Command line arguments passed: ", console);
         Assert.Equal(2, console.Split('\n').Count(line => line.StartsWith("Train/SPL ")));
@@ -34,5 +41,41 @@ public class StartTest
             Assert.True(data.GetProperty("sceneDimX").GetSingle() > 0);
             Assert.True(data.GetProperty("minPathLength").GetSingle() > 0);
         }
+    }
+
+    // job 1, command line
+    [Fact]
+    public void CommandLineSetsModeTargetInstancesAndSteps()
+    {
+        string console = Run("......", "--val", "--scene-type", "Kitchen", "--target-object", "mug", "--num-object-instances", "2",
+            "--maxepisode", "1", "--maxstep", "3", "--logdata", "-logFile", root + "/results/run2/run_logs/Player-0.log");
+
+        Assert.Contains("Val/EpisodeLength 3", console);
+        JsonElement data = JsonDocument.Parse(File.ReadAllText(root + "/data/run2_data.json")).RootElement;
+        Assert.Equal("Mug", data.GetProperty("targetObjType").GetString());
+        Assert.Equal(7, data.GetProperty("num_spawnedobjects").GetInt32()); // a kitchen's six objects and a second mug
+    }
+
+    [Theory]
+    [InlineData("--target-object", "Dragon", "Dragon is not a valid object type in GesThor.")]
+    [InlineData("--internal-seed", "abc", "Please provide a valid random seed for Unity interval use!")]
+    public void BadArgumentPrintsItsMessageAndQuits(string flag, string value, string message)
+    {
+        string console = Run("wwww", flag, value);
+        Assert.Contains(message, console);
+        Assert.DoesNotContain("Train/", console);
+    }
+
+    // the build indices of each mode and room type, seen in the floor plan that lacks the kitchen's target
+    [Theory]
+    [InlineData("--train", "LivingRoom", 201, 220)]
+    [InlineData("--val", "Bedroom", 321, 329)]
+    [InlineData("--test", "Bathroom", 422, 430)]
+    public void SceneTypeLoadsTheModesFloorPlans(string mode, string sceneType, int first, int last)
+    {
+        string console = Run("....", mode, "--scene-type", sceneType, "--target-object", "Mug");
+        int floorPlan = int.Parse(console.Split("Cannot find object with type Mug in FloorPlan")[1].Split('_')[0]);
+        Assert.InRange(floorPlan, first, last);
+        Assert.True(mode == "--train" || (floorPlan - first) % 2 == 0);
     }
 }
