@@ -348,7 +348,6 @@ namespace UnityEngine
         public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) => ikPositions[goal] = goalPosition;
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => ikWeights[goal] = value;
         public Vector3 GetIKPosition(AvatarIKGoal goal) => ikPositions.TryGetValue(goal, out Vector3 p) ? p : transform.position;
-        public float GetIKPositionWeight(AvatarIKGoal goal) => ikWeights.TryGetValue(goal, out float w) ? w : 0;
         public void SetLookAtPosition(Vector3 lookAtPosition) => this.lookAtPosition = lookAtPosition;
         public void SetLookAtWeight(float weight) => lookAtWeight = weight;
 
