@@ -199,7 +199,6 @@ namespace UnityEngine
             float lengths = Mathf.Sqrt(Dot(from, from) * Dot(to, to));
             return lengths == 0 ? 0 : (float)Math.Acos(Math.Clamp(Dot(from, to) / lengths, -1, 1)) * Mathf.Rad2Deg;
         }
-
     }
 
     public struct Quaternion
