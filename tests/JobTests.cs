@@ -236,7 +236,21 @@ public class JobTests
     [Fact]
     public void InterventionPlaysWhileTheAgentFacesAway()
     {
-        MLAgentsController agent = Play(a => a.gestureSetup.useIntervention = true);
+        // a human emulator apart from the intervening body, with the same joint names
+        GameObject emulator = null;
+        MLAgentsController agent = Play(a =>
+        {
+            a.gestureSetup.useIntervention = true;
+            emulator = new GameObject("Emulator");
+            foreach (string joint in Intervention.trackedJoints) new GameObject(joint).transform.SetParent(emulator.transform);
+            Object.FindObjectOfType<Intervention>().humanEmulatorGameObject = emulator;
+        });
+        Transform neck = emulator.transform.GetComponentsInChildren<Transform>().Last();
+        neck.rotation = Quaternion.Euler(30f, 60f, 0f);
+        var gesture = new VectorSensor();
+        agent.intervention.TakeGestureSnapshot(gesture);
+        Assert.Equal(new[] { neck.rotation.x, neck.rotation.y, neck.rotation.z, neck.rotation.w }, gesture.observations.Skip(70).Take(4));
+
         Place(agent, 3f, 0f);
         Player.Frame('.');
         int interventions = agent.navMetrics.numInterventions, steps = agent.navMetrics.stepsInIntervention;

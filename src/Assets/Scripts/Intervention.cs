@@ -63,7 +63,7 @@ public class Intervention : MonoBehaviour
     {
         foreach (string j in trackedJoints)
         {
-            observedGestureTs.Add(GameObject.Find(j).transform);
+            observedGestureTs.Add(this.humanEmulatorGameObject.transform.GetComponentsInChildren<Transform>().First(t => t.name == j));
         }
 
         // the intervening body is the one this component sits on
