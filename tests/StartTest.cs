@@ -66,16 +66,17 @@ public class StartTest
         Assert.DoesNotContain("Train/", console);
     }
 
-    // the build indices of each mode and room type, seen in the floor plan that lacks the kitchen's target
+    // the build indices of each mode and room type, seen in the floor plan that lacks the kitchen's target; play takes the train rooms
     [Theory]
-    [InlineData("--train", "LivingRoom", 201, 220)]
-    [InlineData("--val", "Bedroom", 321, 329)]
-    [InlineData("--test", "Bathroom", 422, 430)]
-    public void SceneTypeLoadsTheModesFloorPlans(string mode, string sceneType, int first, int last)
+    [InlineData("--train --scene-type LivingRoom", 201, 220, 1)]
+    [InlineData("--val --scene-type Bedroom", 321, 329, 2)]
+    [InlineData("--scene-type Bathroom --test", 422, 430, 2)]
+    [InlineData("--play --scene-type LivingRoom", 201, 220, 1)]
+    public void SceneTypeLoadsTheModesFloorPlans(string args, int first, int last, int stride)
     {
-        string console = Run("....", mode, "--scene-type", sceneType, "--target-object", "Mug");
+        string console = Run("....", args.Split(' ').Concat(new[] { "--target-object", "Mug" }).ToArray());
         int floorPlan = int.Parse(console.Split("Cannot find object with type Mug in FloorPlan")[1].Split('_')[0]);
         Assert.InRange(floorPlan, first, last);
-        Assert.True(mode == "--train" || (floorPlan - first) % 2 == 0);
+        Assert.Equal(0, (floorPlan - first) % stride);
     }
 }

@@ -646,6 +646,9 @@ public class MLAgentsController : Agent
 
         Console.WriteLine("Command line arguments passed: " + string.Join(" ", args));
         string targetObject = "";
+        // the mode first, so that --scene-type takes that mode's rooms wherever the mode stands
+        string modeArg = args.LastOrDefault(arg => arg == "--train" || arg == "--val" || arg == "--test" || arg == "--play");
+        if (modeArg != null) mode = (Mode)Enum.Parse(typeof(Mode), modeArg.Substring(2), true);
 
         for (int commandLineIndex = 0; commandLineIndex < args.Length; ++commandLineIndex)
         {
@@ -739,6 +742,7 @@ public class MLAgentsController : Agent
                         case SceneType.Kitchen:
                             switch (mode)
                             {
+                                case Mode.Play:
                                 case Mode.Train:
                                     sceneList.AddRange(Enumerable.Range(0, 20));
                                     break;
@@ -754,6 +758,7 @@ public class MLAgentsController : Agent
                         case SceneType.LivingRoom:
                             switch (mode)
                             {
+                                case Mode.Play:
                                 case Mode.Train:
                                     sceneList.AddRange(Enumerable.Range(30, 20));
                                     break;
@@ -769,6 +774,7 @@ public class MLAgentsController : Agent
                         case SceneType.Bedroom:
                             switch (mode)
                             {
+                                case Mode.Play:
                                 case Mode.Train:
                                     sceneList.AddRange(Enumerable.Range(60, 20));
                                     break;
@@ -784,6 +790,7 @@ public class MLAgentsController : Agent
                         case SceneType.Bathroom:
                             switch (mode)
                             {
+                                case Mode.Play:
                                 case Mode.Train:
                                     sceneList.AddRange(Enumerable.Range(90, 20));
                                     break;
