@@ -61,9 +61,10 @@ public class Intervention : MonoBehaviour
     // at startup sets reference by instance of an existing controller
     void Awake()
     {
+        Transform[] emulatorTs = this.humanEmulatorGameObject.transform.GetComponentsInChildren<Transform>();
         foreach (string j in trackedJoints)
         {
-            observedGestureTs.Add(this.humanEmulatorGameObject.transform.GetComponentsInChildren<Transform>().First(t => t.name == j));
+            observedGestureTs.Add(emulatorTs.First(t => t.name == j));
         }
 
         // the intervening body is the one this component sits on
