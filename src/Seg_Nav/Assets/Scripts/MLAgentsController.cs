@@ -185,7 +185,7 @@ public class MLAgentsController : Agent
         {
             for (int i = 0; i < sopWithTargetType.Length - numDuplicates + 1; i++)
             {
-                physicsSceneManager.RemoveFromSpawnedObjects(sopWithTargetType[i].GetComponent<SimObjPhysics>());
+                physicsSceneManager.RemoveFromSpawnedObjects(sopWithTargetType[i]);
                 Destroy(sopWithTargetType[i].gameObject);
             }
         }
@@ -379,7 +379,7 @@ public class MLAgentsController : Agent
     {
         // normalize agent coordinates
         sensor.AddObservation(NormalizeCoords(transform.position)); //coords
-        sensor.AddObservation((transform.rotation)); //orientation, quaternion
+        sensor.AddObservation(transform.rotation); //orientation, quaternion
     }
 
     // One-hot representation of targetObjType
@@ -725,7 +725,7 @@ public class MLAgentsController : Agent
             // performance-oriented curriculum build up
             if (args[commandLineIndex]=="--scene-name" && commandLineIndex < args.Length - 1)
             {
-                sceneList = args[commandLineIndex + 1].Split(',').ToArray().Select(name => int.Parse(name)).ToList();
+                sceneList = args[commandLineIndex + 1].Split(',').Select(name => int.Parse(name)).ToList();
                 sceneList = sceneList.Select(index => SceneUtility.GetBuildIndexByScenePath($"Scenes/FloorPlan{index}_physics")).ToList();
             }
 
@@ -733,7 +733,7 @@ public class MLAgentsController : Agent
             {
                 sceneList.Clear();
 
-                SceneType[] sceneOptions = args[commandLineIndex + 1].Split(',').ToArray().Select(name => (SceneType)Enum.Parse(typeof(SceneType), name, true)).ToArray();
+                SceneType[] sceneOptions = args[commandLineIndex + 1].Split(',').Select(name => (SceneType)Enum.Parse(typeof(SceneType), name, true)).ToArray();
 
                 foreach(SceneType priorSceneType in sceneOptions)
                 {
