@@ -385,7 +385,7 @@ public class MLAgentsController : Agent
     // One-hot representation of targetObjType
     private void AddObjectLabelObs(VectorSensor sensor, SimObjType type)
     {
-        sensor.AddOneHotObservation((int)Enum.Parse(typeof(TargetSimObjType), targetObjType.ToString()), Enum.GetNames(typeof(TargetSimObjType)).Length);
+        sensor.AddOneHotObservation((int)Enum.Parse(typeof(TargetSimObjType), type.ToString()), Enum.GetNames(typeof(TargetSimObjType)).Length);
     }
 
     private void AddGestureObs(VectorSensor sensor, GestureSetup setup)
