@@ -22,7 +22,7 @@ public class StartTest
         return console;
     }
 
-    // job 6, episode end
+    // episode end
     [Fact]
     public void RunsWholeEpisodesAndLogsOneJsonLineEach()
     {
@@ -43,7 +43,7 @@ public class StartTest
         }
     }
 
-    // job 1, command line
+    // command line
     [Fact]
     public void CommandLineSetsModeTargetInstancesAndSteps()
     {

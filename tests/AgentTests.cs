@@ -11,8 +11,8 @@ using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// the jobs through the example's scene building and frames, keys given as the player gives them
-public class JobTests
+// the agent at work through the example's scene building and frames, keys given as the player gives them
+public class AgentTests
 {
     static readonly Dictionary<string, float> stats = Academy.Instance.StatsRecorder.stats;
 
@@ -41,7 +41,7 @@ public class JobTests
 
     static float Yaw(Transform t) => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
 
-    // job 2, episode setup
+    // episode setup
     [Fact]
     public void EpisodeSetupPlacesTheAgentAwayFromAReachableTarget()
     {
@@ -70,7 +70,7 @@ public class JobTests
         Assert.Equal(anyTarget ? SimObjType.Apple : SimObjType.Fridge, agent.targetObjType);
     }
 
-    // job 5, keyboard control
+    // keyboard control
     [Theory]
     [InlineData('w', 1, 0f, 0)]
     [InlineData('a', 0, -15f, 0)]
@@ -87,7 +87,7 @@ public class JobTests
         Assert.Equal(stops, agent.navMetrics.stopActions);
     }
 
-    // job 3, acting and rewards
+    // acting and rewards
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -141,7 +141,7 @@ public class JobTests
         }
     }
 
-    // job 4, observations
+    // observations
     [Theory]
     [InlineData(false, false)]
     [InlineData(true, false)]
@@ -191,7 +191,7 @@ public class JobTests
         Assert.Equal(runs[0], runs[1]);
     }
 
-    // job 7, gestures
+    // gestures
     [Theory]
     [InlineData(false, false, false)]
     [InlineData(true, false, false)]
@@ -232,7 +232,7 @@ public class JobTests
         Assert.Equal(needed, agent.CheckInterventionNeed(target, target.position - new Vector3(0f, 0f, 2f), facingNorm));
     }
 
-    // job 8, intervention
+    // intervention
     [Fact]
     public void InterventionPlaysWhileTheAgentFacesAway()
     {
@@ -274,7 +274,7 @@ public class JobTests
         Assert.Equal(steps + 1, agent.navMetrics.stepsInIntervention);
     }
 
-    // job 9, WriteToCSV
+    // WriteToCSV
     [Fact]
     public void WriteToCsvAppendsTheLastObservations()
     {
